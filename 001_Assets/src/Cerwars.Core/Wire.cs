@@ -5,6 +5,8 @@ using System.Text;
 
 namespace Cerwars;
 
+public enum MessageKind : byte { Input, Welcome, Tiles }
+
 public static class Wire
 {
     public static byte[] Pack(Action<BinaryWriter> write, bool compress = false)
@@ -165,7 +167,7 @@ public static class Wire
             w.Winner = b.ReadInt32();
             var players = b.ReadByte();
             if (players > 8) throw new InvalidDataException("Players");
-            while (w.Worms.Count < players) w.Add("", false);
+            while (w.Worms.Count < players) w.Add("", false, 0);
             for (var i = 0; i < players; i++)
             {
                 var o = w.Worms[i];

@@ -1,4 +1,3 @@
-using Cerwars.Core;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -229,7 +228,7 @@ public sealed class PixelRenderer : System.IDisposable
     }
 
     private static uint Shade(uint color, float multiplier)
-    => Cerwars.Core.Terrain.Pack((int)((color & 255) * multiplier), (int)(((color >> 8) & 255) * multiplier), (int)(((color >> 16) & 255) * multiplier));
+    => Terrain.Pack((int)((color & 255) * multiplier), (int)(((color >> 8) & 255) * multiplier), (int)(((color >> 16) & 255) * multiplier));
 
     /// <summary>Places one part along the aim axis, mirrored when aiming left.</summary>
     private void GunPart(V origin, V axis, float x, float y, float width, float height, uint color)
@@ -251,75 +250,75 @@ public sealed class PixelRenderer : System.IDisposable
                 GunPart(shoulder, aim, 0, 1, 8, 4, steel); GunPart(shoulder, aim, 12, -1, 19, 3, deep); GunPart(shoulder, aim, 12, -2, 19, .7f, wood);
                 GunPart(shoulder, aim, 9, 2, 7, 3, steel); for (var i = 0; i < 4; i++) GunPart(shoulder, aim, 6 + i * 2, 2, 1, 3, dark);
                 muzzle = 22; break;
-            case Shot.Bazooka: case Shot.MailStrike:
-                GunPart(shoulder, aim, 7, 0, 22, 7, dark); GunPart(shoulder, aim, 7, -.5f, 21, 5, weapon.Kind == Shot.Bazooka ? 0xff53756bu : 0xff8b666fu);
+            case Shot.Rocket: case Shot.Airstrike:
+                GunPart(shoulder, aim, 7, 0, 22, 7, dark); GunPart(shoulder, aim, 7, -.5f, 21, 5, weapon.Kind == Shot.Rocket ? 0xff53756bu : 0xff8b666fu);
                 GunPart(shoulder, aim, 17, 0, 2, 7, wood); GunPart(shoulder, aim, -4, 0, 2, 8, deep); GunPart(shoulder, aim, 8, -4, 5, 2, wood);
                 GunPart(shoulder, aim, 19, 0, 3, 3, 0xff3e67ceu); muzzle = 22; break;
-            case Shot.Grenade: case Shot.ClusterBomb: case Shot.BananaBomb:
-                var body = shoulder + aim * 6; Disc(body, 4.5f, weapon.Kind == Shot.BananaBomb ? 0xff3fcae9u : 0xff507762u);
+            case Shot.Grenade: case Shot.Cluster: case Shot.Nuke:
+                var body = shoulder + aim * 6; Disc(body, 4.5f, weapon.Kind == Shot.Nuke ? 0xff3fcae9u : 0xff507762u);
                 GunPart(shoulder, aim, 6, -5, 3, 2, wood); GunPart(shoulder, aim, 8, -3, 1, 4, deep); GunPart(shoulder, aim, 5, 0, 1, 7, deep);
-                GunPart(shoulder, aim, 6, 1, 7, 1, weapon.Kind == Shot.ClusterBomb ? 0xff409bf1u : deep); muzzle = 10; break;
+                GunPart(shoulder, aim, 6, 1, 7, 1, weapon.Kind == Shot.Cluster ? 0xff409bf1u : deep); muzzle = 10; break;
             case Shot.Mortar:
                 GunPart(shoulder, aim, 4, 0, 9, 6, 0xff5c676bu); GunPart(shoulder, aim, 15, 0, 16, 5, dark);
                 for (var i = 0; i < 3; i++) GunPart(shoulder, aim, 15, Mathf.Sin(t * 35f + i * 2.09f) * 2, 16, .65f, wood);
                 GunPart(shoulder, aim, 19, 0, 2, 6, deep); GunPart(shoulder, aim, 3, 5, 8, 6, 0xff3e5261u); muzzle = 24; break;
-            case Shot.SniperRifle:
+            case Shot.Rail:
                 GunPart(shoulder, aim, 1, 2, 10, 4, steel); GunPart(shoulder, aim, 16, 0, 24, 2, deep);
                 GunPart(shoulder, aim, 15, -1, 23, .5f, wood); GunPart(shoulder, aim, 6, -4, 9, 3, dark);
                 GunPart(shoulder, aim, 7, -5, 8, 1, wood); GunPart(shoulder, aim, 11, -4, 1, 2, 0xff4b50d7u); muzzle = 29; break;
-            case Shot.HomingMissile:
+            case Shot.Homing:
                 GunPart(shoulder, aim, 6, 0, 13, 5, 0xffa8aba8u); GunPart(shoulder, aim, 13, -1, 7, 3, deep); GunPart(shoulder, aim, 16, 0, 2, 5, 0xffecdb59u);
                 for (var i = 0; i < 3; i++) GunPart(shoulder, aim, 3 + i * 3, 0, 1, 3, 0xffeddb54u); muzzle = 18; break;
-            case Shot.FlameThrower:
+            case Shot.Fire:
                 GunPart(shoulder, aim, 4, 4, 7, 8, 0xff3b49adu); GunPart(shoulder, aim, 5, 3, 4, 7, 0xff617ee1u);
                 GunPart(shoulder, aim, 12, -1, 16, 3, deep); GunPart(shoulder, aim, 20, -1, 3, 4, wood); GunPart(shoulder, aim, 9, 1, 2, 5, 0xff467fb4u); muzzle = 22; break;
-            case Shot.Hadouken:
+            case Shot.Laser:
                 GunPart(shoulder, aim, 6, 0, 10, 7, 0xff4297cbu);
                 for (var i = 0; i < 6; i++) GunPart(shoulder, aim, 12 + i * 1.6f, 0, 2, 7 - i, i % 2 == 0 ? wood : deep);
                 muzzle = 23; break;
-            case Shot.GasCanister:
+            case Shot.Poison:
                 GunPart(shoulder, aim, 7, 2, 11, 3, 0xff3b6d68u); GunPart(shoulder, aim, 7, 0, 6, 2, 0xff588c89u); GunPart(shoulder, aim, 8, -2, 2, 1, 0xff4860dbu);
                 muzzle = 12; break;
-            case Shot.Skunk:
+            case Shot.Builder:
                 GunPart(shoulder, aim, 5, 0, 13, 5, 0xff7a9181u); GunPart(shoulder, aim, 6, 5, 7, 7, 0xffb6d48bu); GunPart(shoulder, aim, 6, 5, 4, 5, 0xffd3e9bdu);
                 GunPart(shoulder, aim, 15, 0, 8, 3, deep); muzzle = 20; break;
-            case Shot.Firework:
+            case Shot.Bouncer:
                 GunPart(shoulder, aim, 9, 0, 12, 6, 0xff8e6683u); Disc(shoulder + aim * 13, 4, 0xffff9dddu); Disc(shoulder + aim * 13, 2, 0xffc14a99u); muzzle = 19; break;
-            case Shot.Prod:
+            case Shot.Drill:
                 GunPart(shoulder, aim, 10, 0, 15, 3, deep); GunPart(shoulder, aim, 5, 5, 6, 8, 0xff3c7d4du); GunPart(shoulder, aim, 5, 4, 4, 5, 0xff72cf77u);
                 GunPart(shoulder, aim, 17, 0, 2, 5, 0xff72cf77u); muzzle = 19; break;
-            case Shot.Sheep:
+            case Shot.Ice:
                 GunPart(shoulder, aim, 8, 0, 14, 5, 0xffb8b89au);
                 for (var i = 0; i < 4; i++) GunPart(shoulder, aim, 8 + i * 3, 0, 1, 7 - i, 0xffffd48cu); muzzle = 19; break;
-            case Shot.SawnShotgun:
+            case Shot.Shotgun:
                 GunPart(shoulder, aim, 9, 0, 17, 8, 0xff667772u); GunPart(shoulder, aim, 18, 0, 3, 9, wood);
                 GunPart(shoulder, aim, 6, 5, 2, 7, deep); GunPart(shoulder, aim, 4, 8, 8, 2, deep); muzzle = 21; break;
-            case Shot.Armageddon: case Shot.Earthquake:
+            case Shot.Flak: case Shot.Shrapnel:
                 GunPart(shoulder, aim, 5, 0, 10, 7, 0xff546a83u);
                 for (var i = 0; i < 3; i++) GunPart(shoulder, aim, 15, (i - 1) * 2, 14, 1.5f, i == 1 ? wood : deep);
                 GunPart(shoulder, aim, 5, 6, 8, 5, 0xff3f82bau); muzzle = 23; break;
-            case Shot.MedKit:
+            case Shot.Heal:
                 GunPart(shoulder, aim, 6, 0, 11, 9, 0xffd3e6dfu); GunPart(shoulder, aim, 6, 0, 3, 7, 0xff4f4ed8u);
                 GunPart(shoulder, aim, 6, 0, 7, 3, 0xff4f4ed8u); muzzle = 11; break;
-            case Shot.BeeGun:
+            case Shot.Vampire:
                 GunPart(shoulder, aim, 6, 0, 11, 6, deep);
                 for (var i = 0; i < 4; i++) GunPart(shoulder, aim, 5 + i * 3, 0, 1.5f, 8, 0xffd6a6edu);
                 GunPart(shoulder, aim, 17, 0, 3, 4, 0xffffd6ecu); muzzle = 20; break;
-            case Shot.BaseballBat:
+            case Shot.Teleport:
                 GunPart(shoulder, aim, 10, 0, 19, 2, wood); GunPart(shoulder, aim, 7, 0, 7, 4, 0xff4640a9u);
                 GunPart(shoulder, aim, 1, 0, 1, 6, wood); GunPart(shoulder, aim, 21, 0, 5, 1, 0xffb4b7b5u); muzzle = 24; break;
-            case Shot.Pistol:
+            case Shot.Bullet:
                 GunPart(shoulder, aim, 8, -1, 11, 4, 0xff444b52u); GunPart(shoulder, aim, 8, -3, 11, .7f, wood);
                 GunPart(shoulder, aim, 4, 4, 4, 7, dark); GunPart(shoulder, aim, 13, -1, 2, 3, dark); muzzle = 15; break;
-            case Shot.SpearGun:
+            case Shot.Mine:
                 GunPart(shoulder, aim, 5, 0, 9, 8, deep); GunPart(shoulder, aim, 6, -1, 5, 3, 0xff8db68cu); GunPart(shoulder, aim, 1, -7, 1, 9, wood);
                 muzzle = 12; break;
         }
         GunPart(shoulder, aim, 2, 3, 4, 3, 0xffa3cbb1u);
-        if (flash && weapon.Kind != Shot.MedKit && weapon.Kind != Shot.BeeGun && weapon.Kind != Shot.GasCanister && weapon.Kind != Shot.Grenade && weapon.Kind != Shot.ClusterBomb && weapon.Kind != Shot.BananaBomb)
+        if (flash && weapon.Kind != Shot.Heal && weapon.Kind != Shot.Vampire && weapon.Kind != Shot.Poison && weapon.Kind != Shot.Grenade && weapon.Kind != Shot.Cluster && weapon.Kind != Shot.Nuke)
         {
             var flashMuzzle = shoulder + aim * muzzle;
-            var length = weapon.Kind == Shot.Minigun ? 7 : weapon.Kind == Shot.SniperRifle ? 9 : 4;
+            var length = weapon.Kind == Shot.Minigun ? 7 : weapon.Kind == Shot.Rail ? 9 : 4;
             GunPart(shoulder, aim, muzzle + length * .4f, 0, length * 1.5f, 3, 0x9993dfffu); GunPart(shoulder, aim, muzzle + length * .2f, 0, length, 1.5f, 0xffd6f3ffu);
             Quad(flashMuzzle.X, flashMuzzle.Y, 3, 3, weapon.Color);
         }
@@ -328,7 +327,7 @@ public sealed class PixelRenderer : System.IDisposable
     private void SniperLaser(World world, Worm worm)
     {
         var aim = V.Angle(worm.Aim); var start = worm.P + aim * 13f; var hit = default(V);
-        var blocked = world.Map.Ray(start, start + aim * 1200f, ref hit);
+        var blocked = world.Map.Ray(start, start + aim * 1200f, out hit);
         var length = (hit - start).Length;
         foreach (var other in world.Worms)
             if (other.Id != worm.Id && other.Hp > 0 && other.Connected)
@@ -385,18 +384,18 @@ public sealed class PixelRenderer : System.IDisposable
         for (var s = 0; s < world.ShotCount; s++)
         {
             var prj = world.Projectiles[s]; var weapon = Weapon.All[prj.Weapon]; var size = weapon.Blast > 9 ? 5 : 2;
-            if (weapon.Kind == Shot.Skunk) size = 9; if (weapon.Kind == Shot.GasCanister) size = 6;
-            if (!prj.Landed) { var tail = prj.P - prj.Velocity.Unit * (weapon.Kind == Shot.Minigun ? 4 : 9); Line(tail, prj.P, weapon.Kind == Shot.HomingMissile ? 2 : 1, weapon.Color & 0x88ffffff); }
-            if (weapon.Kind == Shot.FlameThrower) Flame(prj.P, 6f + prj.Age * 4f, Mathf.Max(.05f, .7f - prj.Age), prj.Age * 11f);
+            if (weapon.Kind == Shot.Builder) size = 9; if (weapon.Kind == Shot.Poison) size = 6;
+            if (!prj.Landed) { var tail = prj.P - prj.Velocity.Unit * (weapon.Kind == Shot.Minigun ? 4 : 9); Line(tail, prj.P, weapon.Kind == Shot.Homing ? 2 : 1, weapon.Color & 0x88ffffff); }
+            if (weapon.Kind == Shot.Fire) Flame(prj.P, 6f + prj.Age * 4f, Mathf.Max(.05f, .7f - prj.Age), prj.Age * 11f);
             else Quad(prj.P.X, prj.P.Y, size, size, weapon.Color);
-            if (weapon.Kind == Shot.Skunk && prj.Landed) Quad(prj.P.X, prj.P.Y - 7, 10 * (1 - prj.Still / 6f), 1, 0xffdec96au);
+            if (weapon.Kind == Shot.Builder && prj.Landed) Quad(prj.P.X, prj.P.Y - 7, 10 * (1 - prj.Still / 6f), 1, 0xffdec96au);
         }
         foreach (var w in world.Worms) if (w.Hp > 0 && w.Connected)
         {
             var color = w.Team % 2 == 0 ? 0xffacdf6cu : 0xff8e92f1u; if (w.Freeze > 0) color = 0xffffd689u;
             if (w.Invulnerable > 0f && world.Tick % 18 < 8) color &= 0x99ffffff;
             if (w.Roped) { Line(w.P, w.Anchor, 1f, 0xffdcd2b9u); Quad(w.Anchor.X, w.Anchor.Y, 4, 4, 0xffeaffbcu); }
-            if (Weapon.All[w.WeaponId(world.Rules.Training)].Kind == Shot.SniperRifle) SniperLaser(world, w);
+            if (Weapon.All[w.WeaponId(world.Rules.Training)].Kind == Shot.Rail) SniperLaser(world, w);
             Quad(w.P.X, w.P.Y + 6, 16, 3, 0x8827201du);
             Disc(w.P + new V(0, 2), 6, Shade(color, .63f)); Disc(w.P + new V(-1, -2), 5.2f, color); Disc(w.P + new V(-1.8f, -4), 3.5f, Shade(color, 1.2f));
             for (var d = 0; d < 3; d++) Quad(w.P.X - 1, w.P.Y + d * 2, 7 - d, 1, Shade(color, .78f));
@@ -420,7 +419,7 @@ public sealed class PixelRenderer : System.IDisposable
         {
             if (Preview)
             {
-                var now = paint == 0 ? 0x774b5befu : Cerwars.Core.Terrain.Color(paint, (int)pointer.X, (int)pointer.Y, world.Map.Style) & 0x00ffffffu | 0x99000000u;
+                var now = paint == 0 ? 0x774b5befu : Terrain.Color(paint, (int)pointer.X, (int)pointer.Y, world.Map.Style) & 0x00ffffffu | 0x99000000u;
                 if (PreviewTool == 1) { Line(PreviewStart, pointer, brush * 2, now); Disc(PreviewStart, brush, now); Disc(pointer, brush, now); Line(PreviewStart, pointer, 1f, 0xffd2f1c5u); }
                 else if (PreviewTool == 2)
                 {

@@ -7,7 +7,6 @@ namespace Cerwars;
 public enum Buttons : ushort { Left = 1, Right = 2, Up = 4, Down = 8, Jump = 16, Backflip = 32, Fire = 64, Rope = 128, Dig = 256, Pass = 512 }
 public struct Particle { public V P, Velocity; public float Life; public uint Color; public byte Kind; public float Size; }
 public struct Projectile { public V P, Velocity; public int Owner, Weapon; public float Age, Still; public bool Landed; public int Bounces; }
-public enum Shot { Bullet, Rocket, Grenade, Cluster, Fire, Drill, Rail, Laser, Mine, Builder, Bouncer, Homing, Poison, Ice, Mortar, Shrapnel, Nuke, Heal, Teleport, Vampire, Shotgun, Minigun, Flak, Airstrike }
 public struct SoundEvent { public V P; public int Weapon; public bool Explosion; }
 
 public sealed class World
