@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Cerwars.Tests;
 
-public class NetTests
+public class StartTests
 {
     [Fact]
     public void A_joined_net_gets_the_match_sends_its_input_and_gets_terrain_until_it_falls_silent()
