@@ -48,10 +48,7 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         float[] data;
-        public int samples => data.Length;
-        public int channels, frequency;
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new() { name = name, data = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new() { name = name, data = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples) { Array.Copy(data, 0, this.data, offsetSamples, data.Length); return true; }
     }
 
@@ -72,7 +69,6 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public int width, height;
         public FilterMode filterMode;
         public TextureWrapMode wrapMode;
     }
@@ -80,7 +76,7 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         readonly Color32[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color32[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { pixels = new Color32[width * height]; }
         public void SetPixelData<T>(T[] data, int mipLevel) where T : struct => MemoryMarshal.Cast<T, Color32>(data).CopyTo(pixels);
         public void SetPixels32(Color32[] colors) => colors.CopyTo(pixels, 0);
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
