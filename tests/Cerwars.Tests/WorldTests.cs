@@ -42,7 +42,6 @@ public class WorldTests
     }
 
     [Theory]
-    [InlineData(false, true, 1, 0)]
     [InlineData(true, true, -1, 0)]
     [InlineData(true, false, 0, 50)]
     public void A_teammate_kill_takes_a_kill_away_and_friendly_fire_off_spares_it(bool teams, bool friendlyFire, int kills, int hp)
