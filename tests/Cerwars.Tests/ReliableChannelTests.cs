@@ -57,6 +57,16 @@ public class ReliableChannelTests
         a.SendSnapshot(new byte[] { 4 }, 4);
         foreach (var p in packets.Append(late)) b.Receive(p, 1);
         Assert.Equal(new[] { new byte[] { 6 } }, got);
+        for (uint tick = 10; tick < 80; tick++)
+        {
+            packets.Clear();
+            a.SendSnapshot(new byte[2500], tick);
+            b.Receive(packets[0], 2);
+        }
+        packets.Clear();
+        a.SendSnapshot(new byte[] { 80 }, 80);
+        b.Receive(packets[0], 2);
+        Assert.Equal(new byte[] { 80 }, got.Last());
     }
 
     [Fact]

@@ -42,7 +42,7 @@ public void Receive(byte[] bytes,double time) {
    if(!seen.Add(p)) return;seenOrder.Enqueue(p);if(seenOrder.Count>16000) seen.Remove(seenOrder.Dequeue());
    if(g<nextGroup) return;
   } else if(g<=lastSnapshot||total>256) return;
-  var table=k==Data?inbound:snapshots;if(!table.TryGetValue(g,out var a)) {if(table.Count>64) return;a=new Assembly{Parts=new byte[total][],Created=time};table.Add(g,a);} 
+  var table=k==Data?inbound:snapshots;if(!table.TryGetValue(g,out var a)) {if(table.Count>64) {if(k==Data) return;snapshots.Clear();}a=new Assembly{Parts=new byte[total][],Created=time};table.Add(g,a);} 
   if(a.Parts.Length!=total) return;if(a.Parts[i]==null) {a.Parts[i]=new byte[bytes.Length-25];Buffer.BlockCopy(bytes,25,a.Parts[i],0,bytes.Length-25);a.Count++;}
   if(k==Snapshot&&a.Count==total) {byte[] data=Combine(a);lastSnapshot=g;snapshots.Clear();OnSnapshot?.Invoke(data);}
   else if(k==Data) while(inbound.TryGetValue(nextGroup,out a)&&a.Count==a.Parts.Length){var data=Combine(a);inbound.Remove(nextGroup++);OnMessage?.Invoke(data);}
