@@ -101,7 +101,7 @@ public sealed class World
                 {
                     var c = rope.Unit; V delta = c * (w.RopeLength - length); Move(w, delta, false);
                     float alongCord = V.Dot(w.Velocity, c); if (alongCord > 0) w.Velocity -= c * alongCord;
-                    V determinedRope = w.P - w.Anchor; float corrected = determinedRope.Length; if (corrected > w.RopeLength + 2) w.RopeLength = corrected;
+                    float corrected = (w.P - w.Anchor).Length; if (corrected > w.RopeLength + 2) w.RopeLength = corrected;
                 }
             }
             ClampBounds(w);
@@ -127,7 +127,7 @@ public sealed class World
     void NextTurn()
     {
         int count = Worms.Count;
-        for(int loopIdx=0; loopIdx<count; loopIdx++) { Active = (Active + 1) % count; if (Worms[Active].Connected && Worms[Active].Hp > 0) break; }
+        for (int i = 0; i < count; i++) { Active = (Active + 1) % count; if (Worms[Active].Connected && Worms[Active].Hp > 0) break; }
         TurnTime = Rules.TurnSeconds; TurnAfterShot = -1; foreach (var w in Worms) w.Roped = false;
     }
     void Move(Worm w, V delta, bool physical = true)
@@ -177,22 +177,22 @@ public sealed class World
         if (target == null) { w.Input = default; return; }
         V delta = target.P - w.P;
         w.BotThink -= Dt;
-        if (w.BotThink <= 0) { w.BotThink = Rand(.5f, 1.3f); w.BotWeapon = best > 220 ? 1 : 0; if (Rules.Training) w.BotWeapon = best > 220 ? 1 : 0; }
+        if (w.BotThink <= 0) { w.BotThink = Rand(.5f, 1.3f); w.BotWeapon = best > 220 ? 1 : 0; }
         int slot = w.BotWeapon;
         if (!Rules.Training) { for (int j = 0; j < 4; j++) if (w.Loadout[j] == (best > 220 ? 1 : 0)) slot = j; slot %= 4; }
         var a = Weapon.All[Rules.Training ? slot : w.Loadout[slot]];
         float time = best / Math.Max(80, a.Speed);
         delta.Y -= a.Gravity * time * time * .42f;
         float aim = (float)Math.Atan2(delta.Y, delta.X) + Rand(-.015f, .015f);
-        bool clear = Map.Ray(w.P + delta.Unit * 12, target.P, out var blockingPoint) && (blockingPoint - w.P).Length < best - 12;
+        bool blocked = Map.Ray(w.P + delta.Unit * 12, target.P, out var blockingPoint) && (blockingPoint - w.P).Length < best - 12;
         Buttons keys = 0;
-        if (best > 140 || clear) keys |= target.P.X > w.P.X ? Buttons.Right : Buttons.Left;
+        if (best > 140 || blocked) keys |= target.P.X > w.P.X ? Buttons.Right : Buttons.Left;
         int direction = target.P.X > w.P.X ? 1 : -1;
         if (w.Grounded && (Map.Solid(w.P + new V(direction * 13, 0)) || target.P.Y < w.P.Y - 30 || Tick % 190 < 3)) keys |= Buttons.Jump;
-        if (clear && best > 100 && Tick % 240 < 2) { aim = -1.57f + direction * .45f; keys |= Buttons.Rope; }
+        if (blocked && best > 100 && Tick % 240 < 2) { aim = -1.57f + direction * .45f; keys |= Buttons.Rope; }
         if (w.Roped) keys |= Buttons.Up;
-        if (!clear || best < 90 || Tick % 180 > 160) keys |= Buttons.Fire;
-        if (clear && best < 60) keys |= Buttons.Dig;
+        if (!blocked || best < 90 || Tick % 180 > 160) keys |= Buttons.Fire;
+        if (blocked && best < 60) keys |= Buttons.Dig;
         w.Input = new Control { Keys = keys, Aim = aim, Slot = slot };
     }
     public void Fire(Worm w)
@@ -280,7 +280,7 @@ public sealed class World
                 {
                     Worm target = null; float best = 10000;
                     foreach (var w in Worms) if (w.Id != projectile.Owner && w.Hp > 0 && (!Rules.Teams || w.Team != Worms[projectile.Owner].Team) && (w.P - projectile.P).Length is { } d && d < best) { target = w; best = d; }
-                    if (target != null) { var original = projectile.Velocity; var toward = target.P - projectile.P; V adjusted = original + toward.Unit * 180 * Dt; projectile.Velocity = adjusted.Unit * weapon.Speed; }
+                    if (target != null) projectile.Velocity = (projectile.Velocity + (target.P - projectile.P).Unit * 180 * Dt).Unit * weapon.Speed;
                 }
                 projectile.Velocity.Y += weapon.Gravity * Dt; V step = projectile.Velocity * Dt; int travel = Math.Max(1, (int)(step.Length / 1.5f) + 1); V direction = step / travel;
                 for (int i = 0; i < travel && !remove && !projectile.Landed; i++)

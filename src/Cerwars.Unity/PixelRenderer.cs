@@ -326,8 +326,8 @@ public sealed class PixelRenderer : System.IDisposable
 
     private void SniperLaser(World world, Worm worm)
     {
-        var aim = V.Angle(worm.Aim); var start = worm.P + aim * 13f; var hit = default(V);
-        var blocked = world.Map.Ray(start, start + aim * 1200f, out hit);
+        var aim = V.Angle(worm.Aim); var start = worm.P + aim * 13f;
+        var blocked = world.Map.Ray(start, start + aim * 1200f, out var hit);
         var length = (hit - start).Length;
         foreach (var other in world.Worms)
             if (other.Id != worm.Id && other.Hp > 0 && other.Connected)
