@@ -218,7 +218,7 @@ public static class Wire
             for (int y = ty * 30; y < (ty + 1) * 30; y++)
             for (int x = tx * 32; x < (tx + 1) * 32; x++)
             {
-                int i = y * 960 + x;
+                int i = y * Terrain.W + x;
                 h = (h ^ t.Pixels[i]) * 16777619u;
                 h = (h ^ t.Cells[i]) * 16777619u;
                 h = (h ^ t.Integrity[i]) * 16777619u;
@@ -244,7 +244,7 @@ public static class Wire
                 for (int y = ty * 30; y < (ty + 1) * 30; y++)
                 for (int x = tx * 32; x < (tx + 1) * 32; x++)
                 {
-                    int i = y * 960 + x;
+                    int i = y * Terrain.W + x;
                     b.Write(t.Cells[i]);
                     b.Write(t.Integrity[i]);
                     b.Write(t.Pixels[i]);
@@ -265,7 +265,7 @@ public static class Wire
             for (int y = ty * 30; y < (ty + 1) * 30; y++)
             for (int x = tx * 32; x < (tx + 1) * 32; x++)
             {
-                int i = y * 960 + x;
+                int i = y * Terrain.W + x;
                 w.Map.Cells[i] = b.ReadByte();
                 w.Map.Integrity[i] = b.ReadByte();
                 w.Map.Pixels[i] = b.ReadUInt32();

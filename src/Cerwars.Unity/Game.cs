@@ -40,7 +40,7 @@ public sealed class Game : MonoBehaviour
     private void Update()
     {
         var player = Hosting ? 0 : Net.Player;
-        var pointer = new V(Input.mousePosition.x * 960f / Screen.width, 540f - Input.mousePosition.y * 540f / Screen.height);
+        var pointer = new V(Input.mousePosition.x * Terrain.W / Screen.width, Terrain.H - Input.mousePosition.y * Terrain.H / Screen.height);
         for (var i = 0; i < 4; i++) if (Input.GetKey(KeyCode.Alpha1 + i)) slot = i;
         var control = new Control { Slot = slot };
         foreach (var (key, button) in Keys) if (Input.GetKey(key)) control.Keys |= button;

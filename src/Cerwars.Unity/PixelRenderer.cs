@@ -37,7 +37,7 @@ public sealed class PixelRenderer : System.IDisposable
         var shader = Resources.Load<Shader>("Pixel");
         material = new Material(shader);
         terrainMaterial = new Material(Resources.Load<Shader>("TerrainLit"));
-        terrain = new Texture2D(960, 540, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
+        terrain = new Texture2D(Terrain.W, Terrain.H, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp };
         terrainMaterial.mainTexture = terrain;
         mesh = new Mesh { name = "Batched particles and worms", indexFormat = IndexFormat.UInt32 };
         mesh.MarkDynamic();
@@ -48,21 +48,21 @@ public sealed class PixelRenderer : System.IDisposable
         mesh.SetIndexBufferParams(indices.Length, IndexFormat.UInt32);
         mesh.SetIndexBufferData(indices, 0, 0, indices.Length, MeshUpdateFlags.Default);
         mesh.bounds = new Bounds(new Vector3(480f, -270f, 0f), new Vector3(2500f, 2500f, 100f));
-        terrainMesh = QuadMesh(0f, 0f, 960f, 540f, 1f);
-        backgroundMesh = QuadMesh(0f, 0f, 960f, 540f, 2f);
-        background = new Texture2D(960, 540, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
-        var bg = new uint[960 * 540];
+        terrainMesh = QuadMesh(0f, 0f, Terrain.W, Terrain.H, 1f);
+        backgroundMesh = QuadMesh(0f, 0f, Terrain.W, Terrain.H, 2f);
+        background = new Texture2D(Terrain.W, Terrain.H, TextureFormat.RGBA32, false) { filterMode = FilterMode.Point };
+        var bg = new uint[Terrain.W * Terrain.H];
         var rng = new System.Random(42);
-        for (var y = 0; y < 540; y++)
-            for (var x = 0; x < 960; x++)
+        for (var y = 0; y < Terrain.H; y++)
+            for (var x = 0; x < Terrain.W; x++)
             {
                 var r = 16 + y / 32; var g = 22 + y / 22; var b = 40 + y / 12;
                 var ridge = 280f + Mathf.Sin(x * 0.009f) * 65f + Mathf.Sin(x * 0.027f) * 32f;
                 if (y > ridge) { r = 30; g = 39; b = 59; }
                 if (y > 375f + Mathf.Sin(x * 0.016f) * 44f) { r = 38; g = 43; b = 65; }
-                bg[y * 960 + x] = Terrain.Pack(r, g, b);
+                bg[y * Terrain.W + x] = Terrain.Pack(r, g, b);
             }
-        for (var i = 0; i < 130; i++) { var x = rng.Next(960); var y = rng.Next(290); bg[y * 960 + x] = Terrain.Pack(80, 112, 133); }
+        for (var i = 0; i < 130; i++) { var x = rng.Next(Terrain.W); var y = rng.Next(290); bg[y * Terrain.W + x] = Terrain.Pack(80, 112, 133); }
         background.SetPixelData(bg, 0); background.Apply(false);
         backgroundMaterial = new Material(shader) { mainTexture = background };
         InitFx(shader);
@@ -106,8 +106,8 @@ public sealed class PixelRenderer : System.IDisposable
 
     private void Atmosphere(int style)
     {
-        var bg = new uint[960 * 540]; var rng = new System.Random(42);
-        for (var y = 0; y < 540; y++) for (var x = 0; x < 960; x++)
+        var bg = new uint[Terrain.W * Terrain.H]; var rng = new System.Random(42);
+        for (var y = 0; y < Terrain.H; y++) for (var x = 0; x < Terrain.W; x++)
         {
             var r = 16 + y / 32; var g = 22 + y / 22; var b = 40 + y / 12;
             var ridge = 280f + Mathf.Sin(x * 0.009f) * 65f + Mathf.Sin(x * 0.027f) * 32f;
@@ -141,14 +141,14 @@ public sealed class PixelRenderer : System.IDisposable
                 if (y > ridge) { r = 30; g = 39; b = 59; }
                 if (hill) { r = 38; g = 43; b = 65; }
             }
-            bg[y * 960 + x] = Terrain.Pack(r, g, b);
+            bg[y * Terrain.W + x] = Terrain.Pack(r, g, b);
         }
         rng = new System.Random(42);
         if (style == 0 || style == 4)
-            for (var i = 0; i < 130; i++) bg[rng.Next(290) * 960 + rng.Next(960)] = Terrain.Pack(80, 112, 133);
+            for (var i = 0; i < 130; i++) bg[rng.Next(290) * Terrain.W + rng.Next(Terrain.W)] = Terrain.Pack(80, 112, 133);
         else
             for (var y = 65; y < 110; y++) for (var x = 735; x < 780; x++)
-                    if ((x - 757) * (x - 757) + (y - 87) * (y - 87) < 484) bg[y * 960 + x] = style == 3 ? Terrain.Pack(217, 229, 217) : Terrain.Pack(237, 212, 152);
+                    if ((x - 757) * (x - 757) + (y - 87) * (y - 87) < 484) bg[y * Terrain.W + x] = style == 3 ? Terrain.Pack(217, 229, 217) : Terrain.Pack(237, 212, 152);
         background.SetPixelData(bg, 0); background.Apply(false);
         lastStyle = style;
         var img = style == 1 ? Resources.Load<Texture2D>("Art/MeadowBackdrop") : null;
