@@ -291,7 +291,7 @@ public sealed class World
                     if (direct != null && weapon.Kind != Shot.Builder && weapon.Kind != Shot.Mine)
                     {
                         if (weapon.Blast > 9) Blast(next, weapon, projectile.Owner);
-                        else { int damage = (int)weapon.Damage; bool damageable = CanDamage(direct, projectile.Owner); Damage(direct, damage, projectile.Owner, projectile.Velocity.Unit * 12); if (weapon.Kind == Shot.Vampire && damageable) Worms[projectile.Owner].Hp = Math.Min(100, Worms[projectile.Owner].Hp + damage / 2); if (weapon.Kind == Shot.Ice && damageable) direct.Freeze = 3; Map.DamageCircle(next, weapon.Blast, weapon.Damage * 3); }
+                        else { int damage = (int)weapon.Damage; bool damageable = CanDamage(direct, projectile.Owner); Damage(direct, damage, projectile.Owner, projectile.Velocity.Unit * 12); if (weapon.Kind == Shot.Vampire && damageable && Worms[projectile.Owner].Hp > 0) Worms[projectile.Owner].Hp = Math.Min(100, Worms[projectile.Owner].Hp + damage / 2); if (weapon.Kind == Shot.Ice && damageable) direct.Freeze = 3; Map.DamageCircle(next, weapon.Blast, weapon.Damage * 3); }
                         if (weapon.Kind == Shot.Bouncer && projectile.Bounces++ < 5) { projectile.Velocity *= -1; projectile.P += direction * -2; break; }
                         remove = true; break;
                     }

@@ -115,6 +115,25 @@ public class WorldTests
         Assert.InRange(w[0].P.X, 320, 335);
     }
 
+    [Fact]
+    public void A_vampire_needle_heals_its_owner_only_while_the_owner_lives()
+    {
+        var (world, w) = Flat(new Rules(), new[] { 100f, 200f, 300f });
+        w[0].Hp = 50;
+        Hold(w[0], Buttons.Fire, 0, 20);
+        world.Step();
+        Hold(w[0], 0);
+        Run(world, .3f);
+        Assert.Equal((58, 83), (w[0].Hp, w[1].Hp));
+        w[2].Hp = 50;
+        Hold(w[2], Buttons.Fire, MathF.PI, 20);
+        world.Step();
+        Hold(w[2], 0);
+        world.Damage(w[2], 200, w[2].Id, default);
+        Run(world, .3f);
+        Assert.Equal((0, 66), (w[2].Hp, w[1].Hp));
+    }
+
     [Theory]
     [InlineData(13)]
     [InlineData(14)]
