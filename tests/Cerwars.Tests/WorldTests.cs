@@ -125,7 +125,6 @@ public class WorldTests
         Hold(w[0], 0);
         Run(world, .3f);
         Assert.Equal((58, 83), (w[0].Hp, w[1].Hp));
-        w[2].Hp = 50;
         Hold(w[2], Buttons.Fire, MathF.PI, 20);
         world.Step();
         Hold(w[2], 0);
